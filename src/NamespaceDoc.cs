@@ -1,0 +1,9 @@
+namespace OBDEREN.Testbench
+{
+    /// <summary>
+    /// Holds documentation for the namespace.
+    /// </summary>
+    class NamespaceDoc
+    {
+    }
+}
