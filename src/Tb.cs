@@ -13,22 +13,8 @@ using OBDEREN.Observables.Messaging;
 
 namespace OBDEREN.Testbench
 {
-    public partial class Tb
-    {
-        #region Base
         public abstract partial class TbBase : MessagePublisher, IDisposable
         {
-
-            #region Override methods
-
-            /// <summary>
-            /// Called by Dispose with true and by the parameterless CleanUp with false; the flag
-            /// carries the overall test bench result to the derived class.
-            /// </summary>
-            public abstract bool CleanUp(bool tbResult);
-
-            #endregion
-
 
             #region Set by cmd parameters
         
@@ -133,7 +119,7 @@ namespace OBDEREN.Testbench
                             }
                         case Parameters.RunFiles://Will be executed only ones                        
                             {
-                                RunFilesAdd(val);
+                                RunFilesAdd(val, false);
                                 break;
                             }
                         case Parameters.RunFile://Will be executed only ones
@@ -606,31 +592,6 @@ namespace OBDEREN.Testbench
             }
 
             /// <summary>
-            /// Defines a derived reading as A &lt;op&gt; B over two instruments, named by their
-            /// keys in Instruments.
-            /// </summary>
-            public struct MathConfig
-            {
-                public MathConfig(string a, MathSelect sel, string b)
-                {
-                    A = a;
-                    Sel = sel;
-                    B = b;
-                }
-
-                public string A;
-                public string B;
-                public MathSelect Sel;
-
-                public string MathName
-                {
-                    // Enum names are used as text. Example: A="V1", Sel=Sub, B="V2" gives the key
-                    // "V1SubV2".
-                    get { return string.Format("{0}{1}{2}", A, Sel, B); }
-                }
-            }
-
-            /// <summary>
             /// Property for access Tb.TbBase.MathInstruments
             /// </summary>
             public Dictionary<string, MathConfig> MathInstruments
@@ -940,6 +901,4 @@ namespace OBDEREN.Testbench
 
             #endregion           
         }
-        #endregion
-    }
 }

@@ -9,11 +9,7 @@ using System.Reactive.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using OBDEREN.Common.Utils;
-using OBDEREN.Common;
 using OBDEREN.Observables.Messaging;
-using OBDEREN.Observables.Observables;
-using OBDEREN.Observables.Observables.Connectables;
-using OBDEREN.Observables.Observables.Operators;
 
 #pragma warning disable 108
 
@@ -96,7 +92,7 @@ namespace OBDEREN.Testbench
             if (this.IsVarDefined("CSVSummaryAdditionalValues"))
             {
                 var csvSummaryAdditionalHeaders = this.GetVar("CSVSummaryAdditionalValues");
-                foreach (var csvSummaryAdditionalHeader in csvSummaryAdditionalHeaders)
+                foreach (var csvSummaryAdditionalHeader in (IEnumerable<string>)csvSummaryAdditionalHeaders)
                 {
                     var csvSummaryAdditionalValue = this.GetVar(csvSummaryAdditionalHeader);
                     sReportSummaryHeaderAdd += $",{csvSummaryAdditionalHeader}";
@@ -303,6 +299,7 @@ namespace OBDEREN.Testbench
 
         public void ExecuteCommands(bool initialRun)
         {
+            InitDefault();
             bool bRunSomething = false;
 
             if (!ExecuteCommandsInitDone)

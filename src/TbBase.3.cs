@@ -242,6 +242,23 @@ namespace OBDEREN.Testbench
             PublishMessage(MsgType.Correct, "Defined lists: " + Environment.NewLine + lists);
         }
 
+        public bool IsDefined(string name)
+        {
+            return BackgrWorker.Defines.Contains(name);
+        }
+
+        public void ClrAllDefs()
+        {
+            BackgrWorker.Defines.Clear();
+            PublishMessage(MsgType.Correct, "All defines cleared");
+        }
+
+        public void Defs()
+        {
+            var defs = BackgrWorker.Defines.ListToString();
+            PublishMessage(MsgType.Correct, "Defined defines: " + Environment.NewLine + defs);
+        }
+
         #endregion
 
         #region Rand

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive.Disposables;
 using System.Runtime.CompilerServices;
-using OBDEREN.Common;
 using OBDEREN.Common.Utils;
 using OBDEREN.Instruments;
 using OBDEREN.Observables.Messaging;

@@ -11,10 +11,7 @@ using System.Text;
 
 using System.Reactive;
 using System.Reactive.Linq;
-using OBDEREN.Common.Instrument.Extensions;
 using OBDEREN.Common.Utils;
-using OBDEREN.Common.Utils.Extensions;
-using OBDEREN.Instrument.MixedSignalBoardTest;
 using OBDEREN.MixedSignalBoards;
 using OBDEREN.MixedSignalDevices;
 using OBDEREN.Observables.Messaging;
@@ -24,13 +21,6 @@ namespace OBDEREN.Testbench
     public abstract partial class TbBase : MessagePublisher, IDisposable
     {
         protected IDisposable ErrSubscription;
-
-        /// <summary>
-        /// The path where *.log files are located.
-        /// </summary>
-        public string LogPath { get; set; }
-
-        public bool RepeatOnFail { get; set; }
 
         #region public fields
         public string SvnUsername = "svnuser";
@@ -63,6 +53,7 @@ namespace OBDEREN.Testbench
         private readonly Dictionary<string, List<object>> _varListDictionary = new Dictionary<string, List<object>>();
         public int RandSegments = 10;
         public int MinimumRunCnt = 10;
+        public Random Rand = new Random();
         private readonly Dictionary<string, object> _fcnDict = new Dictionary<string, object>();
         private double _ovenAllowedAbsSetErr = 5;
         public readonly string RandListRunFile = "RunFile";
@@ -120,7 +111,7 @@ namespace OBDEREN.Testbench
             // A repeating worker counts as a met run count: a coverage miss then returns false
             // early, without a report and without cleanup.
             var wasRunCountOk = BackgrWorker.IsRepeating;
-            var wasRandOk = AnalyseCoverage(null);
+            var wasRandOk = AnalyseCoverage();
             if (!wasRandOk)
                 if (wasRunCountOk)
                     return false;
@@ -517,7 +508,7 @@ namespace OBDEREN.Testbench
         {
             if (!IsObserved) return;
 
-            AnalyseErrorFailure newSetting = enabled ? AnalyseErrorFailure.Enable : AnalyseErrorFailure.Ignore;
+            AnalyseErrorFailure newSetting = enabled ? AnalyseErrorFailure.AnalyseErrorsFailures : AnalyseErrorFailure.AnalyseIgnoreErrorsFailures;
             if (ErrSubscription != null && _analyseErrorFailureMsgs == newSetting) return;
             _analyseErrorFailureMsgs = newSetting;
             if (ErrSubscription != null)

@@ -9,13 +9,10 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reflection;
 using OBDEREN.ComInterfaces;
-using OBDEREN.Common.Basics;
-using OBDEREN.Common.Config;
 using OBDEREN.Common.Utils;
 using OBDEREN.Instruments;
 using OBDEREN.MixedSignalBoards;
 using OBDEREN.MixedSignalDevices;
-using OBDEREN.Observables.Executor.Tasks;
 using OBDEREN.Observables.Messaging;
 
 namespace OBDEREN.Testbench
@@ -237,6 +234,7 @@ namespace OBDEREN.Testbench
                 }
                 if (regNameFailure)
                 {
+                    regParse = false;
                     failures.Add(atom.Key, new AtomInfo<T> {LSB = lsbi.ToList(), MSB = msbi.ToList(), SRegNames = sreg.ToList()});
                 }
             }
@@ -548,14 +546,6 @@ namespace OBDEREN.Testbench
             StopOnErrorAndFailure
         }
 
-        public enum MathSelect
-        {
-            Mul,
-            Div,
-            Sub,
-            Add
-        }
-
         public enum Parameters
         {
             RunFilesPeriodic,
@@ -592,8 +582,6 @@ namespace OBDEREN.Testbench
             LogFileDeleteAfterBackup,
 
         }
-
-        public delegate void ExecuteCommandsDoneEventHandler(object sender);
 
         #endregion
 

@@ -8,15 +8,12 @@ using System.Reactive.Linq;
 using System.Text;
 using System.Threading;
 using System.Xml.Linq;
-using OBDEREN.Common.Extensions;
 using OBDEREN.Common.Utils;
 using OBDEREN.ComInterfaces;
 using OBDEREN.Instruments;
 using OBDEREN.MixedSignalBoards;
 using OBDEREN.MixedSignalDevices;
 using OBDEREN.Observables.Messaging;
-using OBDEREN.Testbench.SettingsFiles;
-using OBDEREN.Testbench.SettingsFiles.TypeConverters;
 #endregion using
 
 namespace OBDEREN.Testbench
@@ -76,8 +73,6 @@ namespace OBDEREN.Testbench
         static IObservable<BaseObsVal> _consoleObservable;
         static IObservable<BaseObsVal> _logfileObservable;
 
-        protected IDisposable ErrSubscription;
-
         #endregion LogFilters
         
         #endregion fields
@@ -87,34 +82,13 @@ namespace OBDEREN.Testbench
         private Dictionary<string, IInstruments> _instruments;
         private Dictionary<string, MathConfig> _mathInstruments;
         private string[] _lastArgs;
-        private ObjectContainer<string, Func<object>>[]  ExecObjs;
-        Action _onError;
-        AnalyseErrorFailure _analyseErrorFailureMsgs;
-        MailMessage _mail;
-        SmtpClient _client;
-        Queue<MailMessage> _sendMailQueue;
         #endregion init
-
-        #region console IOs
-
-        StringBuilder _sendMailBuilder;
-        string _lastSubject;
-        bool _sendMailInProgress;
-
-        #endregion console IOs
 
         #region data
 
         public bool _forceReconnect;
 
         #endregion data
-
-        #region private helper
-
-        TimeSpan LastTotalRunTime;
-        private const string LogFilePrefixTimeStampFormat = "yyyyMMdd_HHmmss.";
-
-        #endregion private helper
 
         /// <summary>
         /// This method should return if this test failed.
@@ -402,6 +376,7 @@ namespace OBDEREN.Testbench
         }
         
         public string SvnCommand { get { return IsRunningOnMono ? "svn" : "svn.exe"; } }
+        public string PythonCmd { get { return IsRunningOnMono ? "python3" : "python.exe"; } }
         #endregion SVN
 
         /// <summary>
@@ -514,6 +489,8 @@ namespace OBDEREN.Testbench
                 return false;
             }
 
+            // Lets the asynchronous readers take the rest of the output.
+            prc.WaitForExit();
             RunPrcLastExitCode = prc.ExitCode;
             var errorOutput = RunPrcLastErrOut;
             // Any text on stderr counts as failure, even when the exit code is 0. The exit code
@@ -978,7 +955,7 @@ namespace OBDEREN.Testbench
         /// <returns></returns>
         public bool BackupFiles(IEnumerable<string> files, bool destAutoRename)
         {
-            return base.BackupFiles(files, LogFileBackupPath, true, LogFileZippedBackup, LogFileDeleteAfterBackup,CurrentLogFile);
+            return base.BackupFiles(files, LogFileBackupPath, destAutoRename, LogFileZippedBackup, LogFileDeleteAfterBackup,CurrentLogFile);
         }
 
         /// <summary>

@@ -1,0 +1,55 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace OBDEREN.Testbench.Tests
+{
+    /// <summary> Runs the built program in a folder of its own, as a user starts it. </summary>
+    public sealed class Bench : IDisposable
+    {
+        public readonly string Dir = Directory.CreateTempSubdirectory("tb").FullName;
+
+        public string Path(string name) => System.IO.Path.Combine(Dir, name);
+
+        public string Write(string name, string text)
+        {
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path(name)));
+            File.WriteAllText(Path(name), text);
+            return Path(name);
+        }
+
+        public string[] Files(string pattern, string dir = null) =>
+            Directory.GetFiles(dir ?? Dir, pattern, SearchOption.AllDirectories);
+
+        public (int Code, string Out) Run(params string[] args) => Run(args, null);
+
+        public (int Code, string Out) Run(string[] args, IDictionary<string, string> env, int timeoutS = 120)
+        {
+            var psi = new ProcessStartInfo("dotnet") { WorkingDirectory = Dir, RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.ArgumentList.Add(System.IO.Path.Combine(AppContext.BaseDirectory, "Testbench.dll"));
+            foreach (var a in args)
+                psi.ArgumentList.Add(a);
+            foreach (var kv in env ?? new Dictionary<string, string>())
+                psi.Environment[kv.Key] = kv.Value;
+            using var p = Process.Start(psi);
+            var err = p.StandardError.ReadToEndAsync();
+            var output = p.StandardOutput.ReadToEnd();
+            Assert.True(p.WaitForExit(timeoutS * 1000), "the program didn't end: " + output);
+            return (p.ExitCode, output + err.Result);
+        }
+
+        /// <summary> Runs the test bench with the given parameters after TestbenchType. </summary>
+        public (int Code, string Out) Tb(params string[] args) =>
+            Run(new[] { "TestbenchType=TbMunduinoOBDEREN2947_8_9", "TimeStamp=false" }.Concat(args).ToArray(), null);
+
+        public void Dispose()
+        {
+            try { Directory.Delete(Dir, true); } catch (IOException) { }
+        }
+    }
+}
