@@ -29,12 +29,18 @@ namespace OBDEREN.Testbench
                 tb.ExecuteCommandsDoneEvent += sender => done.Set();
                 tb.ExecuteCommands(true);
                 // Each pass queues the next cycle before its done event, and a stop empties the
-                // queue: the run is over when a pass is done and the worker is idle.
-                while (!done.Wait(200) || tb.BackgrWorker.IsBusy)
+                // queue with the last done event: the run is over when the worker is idle.
+                while (tb.BackgrWorker.IsBusy)
+                {
+                    done.Wait(200);
                     done.Reset();
+                }
             }
 
             tb.Dispose();
+            // Dispose hands the collected mail to the mail client; let it be delivered.
+            while (tb.SendMailInProgress)
+                Thread.Sleep(100);
             return 0;
         }
     }

@@ -344,6 +344,7 @@ namespace OBDEREN.Testbench
                 {
                     switch (parameter)
                     {
+                        case Parameters.RunFile:
                         case Parameters.RunFiles:
                             if (!executeRunFiles)
                             {
@@ -391,6 +392,7 @@ namespace OBDEREN.Testbench
                         // One-off run files were handled above on the initial run only.
                         case Parameters.RunFiles :
                             continue;
+                        case Parameters.RunFilePeriodic:
                         case Parameters.RunFilesPeriodic:
                             if (!executeRunFilesPeriodic)
                             {

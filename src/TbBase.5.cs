@@ -540,6 +540,11 @@ namespace OBDEREN.Testbench
 
         public bool SendMailOnErrorFailure { get; set; }
 
+        /// <summary> The mail server that SendMail delivers to. </summary>
+        public string SmtpHost { get; set; } = "smtp.gmail.com";
+
+        public int SmtpPort { get; set; } = 587;
+
         public string LastMailReportLogFile { get; set; }
 
         public void MailConfig(string to)
@@ -618,10 +623,10 @@ namespace OBDEREN.Testbench
             {
                 _client = new SmtpClient
                 {
-                    Port = 587,
+                    Port = SmtpPort,
                     EnableSsl = true,
                     DeliveryMethod = SmtpDeliveryMethod.Network,
-                    Host = "smtp.gmail.com",
+                    Host = SmtpHost,
                     Credentials = new NetworkCredential("sender@mail.example", "<SMTP_PASSWORD>"),
                 };
                 _client.SendCompleted += _client_SendCompleted;
