@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -13,6 +15,7 @@ namespace OBDEREN.Testbench.Tests
     public sealed class Bench : IDisposable
     {
         public readonly string Dir = Directory.CreateTempSubdirectory("tb").FullName;
+        readonly List<Process> _servers = new List<Process>();
 
         public string Path(string name) => System.IO.Path.Combine(Dir, name);
 
@@ -47,9 +50,65 @@ namespace OBDEREN.Testbench.Tests
         public (int Code, string Out) Tb(params string[] args) =>
             Run(new[] { "TestbenchType=TbMunduinoOBDEREN2947_8_9", "TimeStamp=false" }.Concat(args).ToArray(), null);
 
+        public static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        /// <summary> Starts a stand-in of stubs/ (copied next to the tests) and waits for its first line. </summary>
+        public Process StartServer(string script, params string[] args)
+        {
+            var psi = new ProcessStartInfo("python3") { WorkingDirectory = Dir, RedirectStandardOutput = true };
+            psi.ArgumentList.Add(System.IO.Path.Combine(AppContext.BaseDirectory, script));
+            foreach (var a in args)
+                psi.ArgumentList.Add(a);
+            var p = Process.Start(psi);
+            _servers.Add(p);
+            Assert.NotNull(p.StandardOutput.ReadLine());
+            return p;
+        }
+
+        /// <summary> Runs a command in the folder and returns its output; it must succeed. </summary>
+        public string Sh(string command)
+        {
+            var psi = new ProcessStartInfo("sh") { WorkingDirectory = Dir, RedirectStandardOutput = true, RedirectStandardError = true };
+            psi.ArgumentList.Add("-c");
+            psi.ArgumentList.Add(command);
+            using var p = Process.Start(psi);
+            var output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
+            p.WaitForExit();
+            Assert.True(p.ExitCode == 0, command + ": " + output);
+            return output;
+        }
+
         public void Dispose()
         {
+            foreach (var p in _servers)
+            {
+                if (!p.HasExited)
+                    p.Kill();
+                p.Dispose();
+            }
             try { Directory.Delete(Dir, true); } catch (IOException) { }
         }
+    }
+}
+
+namespace OBDEREN.Testbench
+{
+    /// <summary> A test bench outside the program, found through TbAssemblies=. </summary>
+    public class TbFromTests : Tba<MixedSignalDevices.DeviceBase, ComInterfaces.ComBase, MixedSignalBoards.BoardBase>
+    {
+        public override bool InitDefault()
+        {
+            PublishMessage(Observables.Messaging.MsgType.Information, "TbFromTests starts");
+            return true;
+        }
+
+        public override bool CleanUp(bool tbResult) => true;
     }
 }

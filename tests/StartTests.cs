@@ -16,6 +16,10 @@ namespace OBDEREN.Testbench.Tests
                 Assert.Equal(0, code);
                 Assert.Contains("a = 42", output);
             }
+            var tests = System.IO.Path.Combine(System.AppContext.BaseDirectory, "OBDEREN.Testbench.Tests.dll");
+            var (found, says) = b.Run("TestbenchType=\"TbFromTests\"", "TbAssemblies=" + tests, "Exec=Tb.Nop();");
+            Assert.Equal(0, found);
+            Assert.Contains("TbFromTests starts", says);
             foreach (var args in new[] { new string[0], new[] { "TestbenchType=TbNone" } })
             {
                 var (code, output) = b.Run(args);
@@ -36,6 +40,8 @@ namespace OBDEREN.Testbench.Tests
             Assert.Contains("FROMFILE", output);
             Assert.DoesNotContain("x = 1", output);
 
+            (code, output) = b.Tb("Exec=Tb.PublishMessage(MsgType.Warning, Tb.ParseParameters(\"RunFile=\\\"a b.cs\\\" Silent=true\") + \"|\" + string.Join(\"|\", Tb.RunFiles) + \"|\" + Tb.Silent);");
+            Assert.Contains("Warning: True|a b.cs|True", output);
             (code, output) = b.Tb("Foo=1");
             Assert.Equal(1, code);
             Assert.Contains("Following parameters couldn't be parsed", output);
