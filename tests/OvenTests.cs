@@ -51,6 +51,13 @@ namespace OBDEREN.Testbench.Tests
             Assert.Contains("Information: off TrueOFF", output);
             Assert.Contains("Information: ended True", output);
             Assert.Equal("30", File.ReadAllText(b.Path("oven_set.txt")));
+
+            b.Write("f.cs", File.ReadAllText(b.Path("f.cs")).Split('\n')[0] + "\nTb.OvenServerUseFileIO = true; Tb.OvenServerRun(); Tb.SleepSeconds(0.5);");
+            b.Tb("RunFile=f.cs");
+            var lines = File.ReadAllLines(b.Path("oven_get.txt")).Length;
+            Assert.InRange(lines, 1, 10);
+            System.Threading.Thread.Sleep(1000);
+            Assert.Equal(lines, File.ReadAllLines(b.Path("oven_get.txt")).Length);
         }
 
         [Fact]
