@@ -113,6 +113,7 @@ namespace OBDEREN.Observables.Background
                     _insertAfter = null;
                     _cancel = false;
                     _itemCount++;
+                    IsRepeating = false;
                 }
                 try
                 {
