@@ -30,8 +30,7 @@ namespace OBDEREN.Observables.Background
 
         readonly LinkedList<Action> _queue = new LinkedList<Action>();
         readonly Dictionary<string, object> _execObjects = new Dictionary<string, object>();
-        readonly Dictionary<string, object> _vars = new Dictionary<string, object>();
-        readonly Dictionary<string, Type> _varTypes = new Dictionary<string, Type>();
+        readonly Dictionary<string, (Type Type, object Value)> _vars = new Dictionary<string, (Type Type, object Value)>();
         readonly object _scriptLock = new object();
         readonly Thread _thread;
         LinkedListNode<Action> _insertAfter;
@@ -156,11 +155,8 @@ namespace OBDEREN.Observables.Background
         public bool EnqueueRunFromFile(string text, bool isCode, Action closing = null, Func<bool, bool> testResult = null, bool periodic = false)
         {
             var file = text;
-            if (!isCode && !LookForFile(ref file))
-            {
-                Mp.PublishMessage(MsgType.Error, "File {0} not found!", text);
+            if (!isCode && !FindOrReport(ref file))
                 return false;
-            }
             Enqueue(() => RunScript(isCode ? text : null, isCode ? null : file, closing, testResult, periodic));
             return true;
         }
@@ -169,11 +165,8 @@ namespace OBDEREN.Observables.Background
         public bool AddFileToStream(string path)
         {
             var file = path;
-            if (!LookForFile(ref file))
-            {
-                Mp.PublishMessage(MsgType.Error, "File {0} not found!", path);
+            if (!FindOrReport(ref file))
                 return false;
-            }
             Enqueue(() => RunScript(null, file, null, null, false), true);
             return true;
         }
@@ -240,6 +233,15 @@ namespace OBDEREN.Observables.Background
             return true;
         }
 
+        bool FindOrReport(ref string file)
+        {
+            var given = file;
+            if (LookForFile(ref file))
+                return true;
+            Mp.PublishMessage(MsgType.Error, "File {0} not found!", given);
+            return false;
+        }
+
         #endregion
 
         #region scripting
@@ -259,7 +261,7 @@ namespace OBDEREN.Observables.Background
         public object GetVar(string name)
         {
             lock (_scriptLock)
-                return _vars.TryGetValue(name, out var value) ? value : null;
+                return _vars.TryGetValue(name, out var v) ? v.Value : null;
         }
 
         /// <summary> Runs the code now, on the caller's thread. </summary>
@@ -291,11 +293,11 @@ namespace OBDEREN.Observables.Background
                     Dictionary<string, object> objs;
                     lock (_execObjects)
                         objs = new Dictionary<string, object>(_execObjects);
-                    var vars = _vars.Where(v => !objs.ContainsKey(v.Key)).ToDictionary(v => v.Key, v => v.Value);
+                    var vars = _vars.Where(v => !objs.ContainsKey(v.Key)).ToDictionary(v => v.Key, v => v.Value.Value);
                     var options = Options(objs.Values);
                     var globals = new ScriptGlobals { ExecutionObjects = objs, ScriptVariables = vars };
                     var objDecls = string.Concat(objs.Select(o => Declaration(o.Key, RuntimeType(o.Value), nameof(ScriptGlobals.ExecutionObjects))));
-                    var varDecls = string.Concat(vars.Select(v => Declaration(v.Key, _varTypes[v.Key], nameof(ScriptGlobals.ScriptVariables))));
+                    var varDecls = string.Concat(vars.Select(v => Declaration(v.Key, _vars[v.Key].Type, nameof(ScriptGlobals.ScriptVariables))));
 
                     var state = CSharpScript.RunAsync(objDecls + varDecls, options, globals, typeof(ScriptGlobals)).GetAwaiter().GetResult();
                     if (!string.IsNullOrWhiteSpace(SpecialVars))
@@ -305,10 +307,7 @@ namespace OBDEREN.Observables.Background
 
                     IsScriptingScopeAvailable = true;
                     foreach (var v in state.Variables.Where(v => !objs.ContainsKey(v.Name)))
-                    {
-                        _vars[v.Name] = v.Value;
-                        _varTypes[v.Name] = v.Type;
-                    }
+                        _vars[v.Name] = (v.Type, v.Value);
                     if (state.Exception != null)
                     {
                         Mp.PublishMessage(MsgType.Error, name + ": " + state.Exception.CombineAllExceptions());
