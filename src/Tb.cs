@@ -37,7 +37,7 @@ namespace OBDEREN.Testbench
                     PublishMessage(MsgType.Information, "ParseParameters: Agrs:"+args.Aggregate((current, next) => current + @" " + next));
                 }
                 var result = true;
-                
+                var failed = false;
                 
 
                 bool parseError;
@@ -164,9 +164,8 @@ namespace OBDEREN.Testbench
 
                         case Parameters.LogFileDeleteAfterBackup:
                             {
-                                // result is overwritten rather than AND-ed. An earlier failure
-                                // only survives if it was reported at that step; the value
-                                // returned is the outcome of the last parameter that sets result.
+                                // result is this parameter's outcome; a failure is remembered in
+                                // failed after the switch.
                                 result = val.TryToBool(ref LogFileDeleteAfterBackup);
                                 break;
                             }
@@ -276,7 +275,11 @@ namespace OBDEREN.Testbench
                     }
 
                     if (!result)
+                    {
                         PublishMessage(MsgType.Error, "Failure at: {0}={1}", par, val);
+                        failed = true;
+                        result = true;
+                    }
 
                     // Records the first occurrence of each parameter kind in the order it was
                     // processed, which is the order after the reordering above.
@@ -303,7 +306,7 @@ namespace OBDEREN.Testbench
 
 
                 _lastArgs = args;
-                return result;
+                return !failed;
             }
 
             #endregion

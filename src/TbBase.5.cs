@@ -588,7 +588,7 @@ namespace OBDEREN.Testbench
                 {
                     return LogFilePrefix;
                 }
-                if (!String.IsNullOrWhiteSpace(ComB.ComPort))
+                if (ComB != null && !String.IsNullOrWhiteSpace(ComB.ComPort))
                 {
                     return ComB.ComPort;
                 }

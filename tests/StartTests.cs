@@ -45,9 +45,16 @@ namespace OBDEREN.Testbench.Tests
             (code, output) = b.Tb("Foo=1");
             Assert.Equal(1, code);
             Assert.Contains("Following parameters couldn't be parsed", output);
-            (code, output) = b.Tb("Silent=maybe");
+            (code, output) = b.Tb("Verbose=maybe", "Silent=false", "Exec=Tb.SetVar(\"a\", 42); Tb.Vars();");
             Assert.Equal(1, code);
-            Assert.Contains("Failure at: Silent=maybe", output);
+            Assert.Contains("Failure at: Verbose=maybe", output);
+            Assert.Single(System.Text.RegularExpressions.Regex.Matches(output, "Failure at:"));
+            Assert.DoesNotContain("a = 42", output);
+            (code, output) = b.Tb("LogFile=bad.txt", "LogFileBackupPath=bk", "Silent=maybe");
+            Assert.Equal(1, code);
+            Assert.DoesNotContain("Unhandled", output);
+            Assert.Single(b.Files("*bad.txt.log.gz", b.Path("bk")));
+            Assert.Contains("bad.txt,Passed", System.IO.File.ReadAllText(Assert.Single(b.Files("*.csv", b.Path("bk")))));
             (code, output) = b.Tb("OverallCycles=two");
             Assert.Equal(1, code);
             Assert.Contains("Error parsing OverallCycles: two", output);
