@@ -53,6 +53,11 @@ namespace OBDEREN.Testbench.Tests
             Assert.EndsWith(".m.cs.log.EMError.csv,B7", summary[1]);
             Assert.Equal("extra", Gunzip(Assert.Single(b.Files("extra.log.gz", dated))));
             Assert.Equal("extra", File.ReadAllText(b.Path("copy.txt")));
+
+            b.Write("old.log", "old");
+            (code, var output) = b.Tb("LogFileBackupPath=bk2", "Exec=Tb.SetVar(\"saved\", Tb.BackupFiles(false)); Tb.Vars();");
+            Assert.Contains("saved = True", output);
+            Assert.Equal("old", Gunzip(Assert.Single(b.Files("old.log.gz", b.Path("bk2")))));
         }
 
         static string Gunzip(string file)

@@ -164,9 +164,10 @@ namespace OBDEREN.Observables.Messaging
             return result;
         }
 
+        /// <summary> Without a search directory the folder the program was started in is searched. </summary>
         public bool BackupFiles(string searchPattern, string searchDirectory, string backupPath, bool autoRename, bool zipped, bool delete, string currentLogFile)
         {
-            return BackupFiles(Directory.GetFiles(searchDirectory, searchPattern), backupPath, autoRename, zipped, delete, currentLogFile);
+            return BackupFiles(Directory.GetFiles(searchDirectory ?? Directory.GetCurrentDirectory(), searchPattern), backupPath, autoRename, zipped, delete, currentLogFile);
         }
 
         /// <summary> Publishes the items one a line and returns that text. </summary>
