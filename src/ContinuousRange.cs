@@ -37,7 +37,7 @@ namespace OBDEREN.Testbench
 
 		public static bool operator > (ContinuousRange a, ContinuousRange b)
 		{
-			return a.UpperLimit > b.UpperLimit && a.LowerLimit > b.LowerLimit;
+			return a.UpperLimit > b.UpperLimit && a.LowerLimit >= b.LowerLimit;
 		}
 
 		public static bool operator < (ContinuousRange a, ContinuousRange b)

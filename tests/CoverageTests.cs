@@ -50,5 +50,19 @@ namespace OBDEREN.Testbench.Tests
             var report = File.ReadAllText(Assert.Single(b.Files("*.fail.cs.log.Warning.csv")));
             Assert.Contains("Run results,pass,fail,Overall:FAIL", report);
         }
+
+        [Fact]
+        public void RangeWithoutDeadBandKeepsItsPartsAndAStoppedRunStillReports()
+        {
+            using var b = new Bench();
+            b.Write("stop.cs", "Tb.RandInitContinuousRange(\"z\", true, 0, 2, 0, 4); Tb.RandGet(\"z\");\n"
+                + "Tb.PublishMessage(MsgType.Information, \"parts \" + string.Join(\";\", ContinuousRange.InitRange(0, 2, 0, 4).Select(r => $\"{r.LowerLimit}-{r.UpperLimit}\")));\n"
+                + "if (Tb.TbRunCount() == 1) Tb.Stop();\n");
+            var (_, output) = b.Tb("RunFilePeriodic=stop.cs", "LogPath=.");
+            Assert.Contains("Information: parts 0-0.5;0.5-1;1-1.5;1.5-2", output);
+            Assert.Contains("EMError: Full coverage of randomization wasn't meet!", output);
+            var report = File.ReadAllText(Assert.Single(b.Files("*.stop.cs.log.EMErrorTrue.csv")));
+            Assert.Contains("Run results,pass,pass,Overall:PASS", report);
+        }
     }
 }

@@ -177,11 +177,12 @@ namespace OBDEREN.Observables.Background
             bool again;
             do
             {
-                IsRepeating = periodic;
                 _failure = false;
                 if (file != null)
                     Mp.PublishMessage(MsgType.Information, "Run file {0}", file);
                 var passed = Execute(file != null ? File.ReadAllText(file) : code, file ?? "Exec") && !_failure;
+                // A stopped run will not repeat, so testResult sees it as the last one.
+                IsRepeating = periodic && !_cancel;
                 again = testResult != null && testResult(passed) && periodic && !_cancel;
             } while (again);
             IsRepeating = false;
