@@ -80,12 +80,13 @@ namespace OBDEREN.Testbench.Tests
         public void VariablesListsFunctionsAndDefinesLastAcrossScripts()
         {
             using var b = new Bench();
-            b.Write("set.cs", "var kept = 5; Tb.SetVar(\"v\", 1); Tb.AddArr2List(\"l\", new[] { 3, 4 }); Tb.AddVal2List(\"l\", 5); Tb.Eval(\"40+2\"); Tb.AddLastReturn2List(\"l\");"
+            const string Box = Say + "\"V=\" + box.V + \" A=\" + anon.A + \" d=\" + (d + 1));\n";
+            b.Write("set.cs", "public class Box { public int V = 7; } var box = new Box(); var anon = new { A = 1 }; dynamic d = 5;\nvar kept = 5; Tb.SetVar(\"v\", 1); Tb.AddArr2List(\"l\", new[] { 3, 4 }); Tb.AddVal2List(\"l\", 5); Tb.Eval(\"40+2\"); Tb.AddLastReturn2List(\"l\");"
                 + "Tb.SetFcn(\"sq\", (Func<object, object>)(o => (int)o * (int)o)); Tb.FcnName = \"two\"; Tb.FcnBody = (Func<object>)(() => 2);");
-            b.Write("get.cs", "#define LATER\n" + Say + "$\"kept={kept} v={Tb.GetVar(\"v\")} bw={Tb.GetVar(\"kept\")} l={string.Join(\",\", Tb.GetListAsInts(\"l\"))} sq={Tb.Fcn(\"sq\", 4)} two={Tb.Fcn(\"two\")} none={Tb.Fcn(\"none\")}\");\n"
+            b.Write("get.cs", "#define LATER\n" + Box + Say + "$\"kept={kept} v={Tb.GetVar(\"v\")} bw={Tb.GetVar(\"kept\")} l={string.Join(\",\", Tb.GetListAsInts(\"l\"))} sq={Tb.Fcn(\"sq\", 4)} two={Tb.Fcn(\"two\")} none={Tb.Fcn(\"none\")}\");\n"
                 + "#if FPGA\n" + Say + "\"FPGA block \" + Tb.IsDefined(\"FPGA\") + Tb.IsDefined(\"LATER\") + Tb.IsDefined(\"OTHER\"));\n#endif\n"
                 + "Tb.ClrVar(\"v\"); Tb.ClrFcn(\"sq\"); Tb.GetVar(\"v\"); Tb.Fcn(\"sq\", 1); Tb.ClrAllDefs(); Tb.Defs();");
-            b.Write("after.cs", "#if FPGA\n" + Say + "\"FPGA still\");\n#endif\n");
+            b.Write("after.cs", Box + "#if FPGA\n" + Say + "\"FPGA still\");\n#endif\n");
             var (_, output) = b.Tb("Defines=FPGA;G20", "RunFile=set.cs;get.cs;after.cs");
             Assert.Contains("Defined defines: \nFPGA, G20", output);
             Assert.Contains("kept=5 v=1 bw=5 l=3,4,5,42 sq=16 two=2 none=0", output);
@@ -95,6 +96,7 @@ namespace OBDEREN.Testbench.Tests
             Assert.Contains("Variable v doesn't exist (neither in Tb nor in Bw scope)!", output);
             Assert.Contains("Function sq doesn't exist!", output);
             Assert.DoesNotContain("FPGA still", output);
+            Assert.Equal(2, output.Split("Information: V=7 A=1 d=6").Length - 1);
         }
 
         [Fact]

@@ -331,7 +331,8 @@ namespace OBDEREN.Observables.Background
 
         static string Declaration(string name, Type type, string dictionary)
         {
-            return $"var {name} = ({TypeName(type) ?? "dynamic"}){dictionary}[\"{name}\"];\n";
+            // An object-typed variable may be a kept dynamic one whose type a script can't name.
+            return $"var {name} = ({(type == typeof(object) ? null : TypeName(type)) ?? "dynamic"}){dictionary}[\"{name}\"];\n";
         }
 
         /// <summary> The object's type, or its nearest base that a script can name. </summary>
@@ -383,7 +384,10 @@ namespace OBDEREN.Observables.Background
             var refs = new List<MetadataReference>();
             lock (References)
             {
-                var assemblies = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic && !string.IsNullOrEmpty(a.Location));
+                // What dynamic needs may not be loaded yet.
+                var assemblies = AppDomain.CurrentDomain.GetAssemblies()
+                    .Append(typeof(Microsoft.CSharp.RuntimeBinder.Binder).Assembly).Append(typeof(System.Runtime.CompilerServices.DynamicAttribute).Assembly)
+                    .Where(a => !a.IsDynamic && !string.IsNullOrEmpty(a.Location));
                 foreach (var asm in assemblies.GroupBy(a => a.GetName().Name).Select(g => g.First()))
                 {
                     if (!References.TryGetValue(asm.Location, out var r))
