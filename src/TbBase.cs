@@ -388,6 +388,8 @@ namespace OBDEREN.Testbench
         /// <returns></returns>
         public bool OvenClientBusy(bool busy, double temp)
         {
+            if (string.IsNullOrWhiteSpace(ClientHostName))
+                ReadHostName();
             var file = Path.Combine(BackgrWorker.ScriptSearchPath, String.Format("ra{0}.txt", ClientID));
 
             var svn = SvnCommand;

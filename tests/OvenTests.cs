@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using Xunit;
 
@@ -86,6 +87,16 @@ namespace OBDEREN.Testbench.Tests
             Assert.Contains("Information: exit False3False0", output);
             Assert.Contains("Execution failed:oops", output);
             Assert.Contains("Committed revision 3.", output);
+
+            b.Sh("svnadmin create repo3 && svn checkout -q file://$PWD/repo3 wc3 && touch wc3/ra3.txt && svn add -q wc3/ra3.txt && svn commit -q -m client wc3"
+                + " && mkdir bin && printf '#!/bin/sh\\necho raspberrypi3\\n' > bin/hostname && chmod +x bin/hostname");
+            b.Write("wc3/per.cs", "Tb.MinimumRunCnt = 1; Tb.RandInitEnum(\"m\", new[] { 1 }, true); Tb.RandGet(\"m\");");
+            var port = Bench.FreePort();
+            b.StartServer("oven_server.py", port.ToString(), "20");
+            (_, output) = b.Run(new[] { "TestbenchType=TbMunduinoOBDEREN2947_8_9", "ScriptPath=wc3", "Temperatures=26;28", "RunFilePeriodic=per.cs",
+                "Exec=Tb.OvenUri = \"http://127.0.0.1:" + port + "\";" }, new Dictionary<string, string> { ["PATH"] = b.Path("bin") + ":" + System.Environment.GetEnvironmentVariable("PATH") });
+            Assert.DoesNotContain("SVN commands failed", output);
+            Assert.Equal("26.0", b.Sh("svn cat -r 2 file://$PWD/repo3/ra3.txt"));
         }
     }
 }
