@@ -144,9 +144,9 @@ namespace OBDEREN.Testbench
                     devFile.WriteLine(reportSummaryLine);
                     devFile.Close();
                 }
-                catch (Exception)
+                catch (Exception exp2)
                 {
-                    this.PublishMessage(MsgType.Error, "Failed to write summary {0}", exp.CombineAllExceptions());
+                    this.PublishMessage(MsgType.Error, "Failed to write summary {0}", exp2.CombineAllExceptions());
                     devFile = null;
                 }
             }
@@ -204,17 +204,16 @@ namespace OBDEREN.Testbench
 
             LogFile = name;
             // If cancellation is pending before a writer opens, the loop exits with _logWriter
-            // still null and the next WriteLine fails.
+            // still null and no log is opened.
             for (var count = 0; !BackgrWorker.IsCancellationPending; count++)
             {
                 CurrentLogFile = logFile;
-                var tmpLogFile2 = LogFilePrefix + timestamp + file;
+                var tmpLogFile2 = LogFilePrefix + (addDate ? timestamp : "") + file;
                 CurrentLogPrefixInclDate = Path.GetFileNameWithoutExtension(logFile);
                 // The retry loop only ever changes the directory-and-extension-free part by
-                // appending "_<count>", so this equality checks the name built from prefix,
-                // timestamp and file before the first attempt; later attempts would differ and
-                // throw.
-                if (tmpLogFile2 != CurrentLogPrefixInclDate)
+                // appending "_<count>", so the name must start with the one built from prefix,
+                // timestamp (if added) and file.
+                if (!CurrentLogPrefixInclDate.StartsWith(tmpLogFile2, StringComparison.Ordinal))
                     throw new Exception("InvokeLogFile: internal error" );
 
                 try
@@ -234,6 +233,8 @@ namespace OBDEREN.Testbench
 
                 break;
             }
+            if (_logWriter == null)
+                return;
 
             _logWriter.WriteLine("New program invoke at:" + DateTime.Now.ToString());
 
@@ -381,7 +382,6 @@ namespace OBDEREN.Testbench
             {
                 if (!double.IsNaN(temp))
                     BackgrWorker.EnqueueActionRun(() => OvenClientBusy(true, temp));
-                executeRunFiles = false;
                 executeRunFilesPeriodic = false;
                 // ExecOrder is walked backwards, so later entries are queued first.
                 for (var iExec = ExecOrder.Count - 1; iExec >= 0; iExec--)

@@ -60,6 +60,19 @@ namespace OBDEREN.Testbench.Tests
             Assert.Equal("old", Gunzip(Assert.Single(b.Files("old.log.gz", b.Path("bk2")))));
         }
 
+        [Fact]
+        public void LogOpensUnderACounterWhenLockedWithoutTheDateAndNotWhenCancelled()
+        {
+            using var b = new Bench();
+            var (code, output) = b.Tb("Exec=var now = DateTime.Now; var locks = new[] { now, now.AddSeconds(1) }.Select(t => File.Open(t.ToString(\"yyyyMMdd_HHmmss.\") + \"lk.log\", FileMode.Create, FileAccess.Write, FileShare.None)).ToList();\n"
+                + "Tb.InvokeLogFile(\"lk\", \".\", true); var opened = Path.GetFileName(Tb.CurrentLogFile); locks.ForEach(f => f.Dispose());\n"
+                + "Tb.InvokeLogFile(\"nd\", \".\", false); opened += \" \" + Path.GetFileName(Tb.CurrentLogFile);\n"
+                + "Bw.CancelCurrent(false); Tb.InvokeLogFile(\"cn\"); Tb.PublishMessage(MsgType.Information, opened + \" \" + (Tb.CurrentLogFile ?? \"none\"));");
+            Assert.Equal(0, code);
+            Assert.Matches(@"Information: \d{8}_\d{6}\.lk_0\.log nd\.log none", output);
+            Assert.StartsWith("New program invoke at:", File.ReadAllText(b.Path("nd.log")));
+        }
+
         static string Gunzip(string file)
         {
             using var reader = new StreamReader(new GZipStream(File.OpenRead(file), CompressionMode.Decompress));
