@@ -45,11 +45,10 @@ namespace OBDEREN.Testbench
                 List<ParameterInfo> parameters = GetParametersEnumerable(args, out parseError, out ignoredByCmdLine);
                 if (parseError)
                 {
-                    // The "no arguments" fallback keeps Aggregate from running on an empty args
-                    // array. If parseError is set while every parsed entry is known, the filtered
-                    // sequence is empty and Aggregate throws.
-                    PublishMessage(MsgType.Error, string.Format("Following parameters couldn't be parsed:\n{0}", (args.Length <= 0) ? "no arguments" : parameters.Where(x=>x.Name==Parameters.UnKnown).Select(arg => arg.Value + Environment.NewLine).Aggregate((a, b) => (a + b))));
-                    PublishMessage(MsgType.Information, string.Format("The following parameters were parsed:\n{0}", (args.Length <= 0) ? "no arguments" : parameters.Where(x => x.Name != Parameters.UnKnown).Select(arg => arg.ToString() + Environment.NewLine).Aggregate((a, b) => (a + b))));
+                    // The "no arguments" fallback is shown for an empty args array. The seeded
+                    // Aggregate gives an empty list when no entry is unknown, or every entry is.
+                    PublishMessage(MsgType.Error, string.Format("Following parameters couldn't be parsed:\n{0}", (args.Length <= 0) ? "no arguments" : parameters.Where(x=>x.Name==Parameters.UnKnown).Select(arg => arg.Value + Environment.NewLine).Aggregate("", (a, b) => (a + b))));
+                    PublishMessage(MsgType.Information, string.Format("The following parameters were parsed:\n{0}", (args.Length <= 0) ? "no arguments" : parameters.Where(x => x.Name != Parameters.UnKnown).Select(arg => arg.ToString() + Environment.NewLine).Aggregate("", (a, b) => (a + b))));
                     PublishMessage(MsgType.Error, "Agrs:" + args.ListToString());
                     return false;
                 }
@@ -256,11 +255,11 @@ namespace OBDEREN.Testbench
                         case Parameters.Temperatures:
                             // Unlike the run-file lists, empty entries are kept here. A trailing
                             // ';' yields "", and double.Parse rejects it, so the whole list fails.
-                            // double.Parse uses the current culture for the decimal separator.
+                            // The decimal separator is a dot, whatever the machine's culture.
                             var temprStr = val.Split(';');
                             try
                             {
-                                _temperatures.AddRange(temprStr.Select(double.Parse));
+                                _temperatures.AddRange(temprStr.Select(t => double.Parse(t, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture)));
                             }
                             catch
                             {
@@ -561,14 +560,18 @@ namespace OBDEREN.Testbench
 
             /// <summary>
             /// Registers the same instrument object a second time under name + "IO".
-            /// RemoveInstrument unregisters that alias as well. The instrument comes from
-            /// GetInstrument, which returns null for an unknown name.
+            /// RemoveInstrument unregisters that alias as well. An unknown name is reported and
+            /// nothing is registered.
             /// </summary>
             public void AddInstrumentFormattedIO(string name)
             {
                 IInstruments instr = this.GetInstrument(name);
                 string ioName = name + "IO";
-            
+                if (instr == null)
+                {
+                    PublishMessage(MsgType.Error, "AddInstrumentFormattedIO: instrument {0} not found", name);
+                    return;
+                }
            
                 BackgrWorker.AddExecutionObject(ioName, instr);
                 PublishMessage(MsgType.Information, "FormattedIO of instrument {0} added as {1}", name, ioName);

@@ -40,8 +40,8 @@ namespace OBDEREN.Testbench.Tests
             Assert.Contains("FROMFILE", output);
             Assert.DoesNotContain("x = 1", output);
 
-            (code, output) = b.Tb("Exec=Tb.PublishMessage(MsgType.Warning, Tb.ParseParameters(\"RunFile=\\\"a b.cs\\\" Silent=true\") + \"|\" + string.Join(\"|\", Tb.RunFiles) + \"|\" + Tb.Silent);");
-            Assert.Contains("Warning: True|a b.cs|True", output);
+            (code, output) = b.Tb("Exec=Tb.PublishMessage(MsgType.Warning, Tb.ParseParameters(\"foo\") + \"|\" + Tb.ParseParameters(\"RunFile=\\\"a b.cs\\\" Silent=true\") + \"|\" + string.Join(\"|\", Tb.RunFiles) + \"|\" + Tb.Silent);");
+            Assert.Contains("Warning: False|True|a b.cs|True", output);
             (code, output) = b.Tb("Foo=1");
             Assert.Equal(1, code);
             Assert.Contains("Following parameters couldn't be parsed", output);
