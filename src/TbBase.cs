@@ -275,7 +275,7 @@ namespace OBDEREN.Testbench
             XDocument result = XmlRpc.ExecMethod(OvenUri, "setActive", new object[] { active });
             // Only the first boolean in the XML-RPC reply is used. If there is none, it is treated
             // as a failure.
-            bool[] boolean = result.Descendants("boolean").Select(el => Boolean.Parse(el.Value)).ToArray();
+            bool[] boolean = result.Descendants("boolean").Select(el => el.Value.Trim() == "1" || bool.TryParse(el.Value, out var b) && b).ToArray();
             if (boolean.Length > 0)
             {
                 return boolean[0];
@@ -453,7 +453,7 @@ namespace OBDEREN.Testbench
 
         public bool RunPrcWait(string cmd, string arguments)
         {
-            var prc = new System.Diagnostics.Process()
+            using var prc = new System.Diagnostics.Process()
             {
                 StartInfo = { FileName = cmd, Arguments = arguments, UseShellExecute = false,RedirectStandardError = true, RedirectStandardOutput = true},
             };
@@ -644,7 +644,7 @@ namespace OBDEREN.Testbench
             double tempThreadSafe = temp;
 
             XDocument result = XmlRpc.ExecMethod(OvenUri, "setTemperature", new object[] { tempThreadSafe, wait});
-            bool[] boolean = result.Descendants("boolean").Select(el => Boolean.Parse(el.Value)).ToArray();
+            bool[] boolean = result.Descendants("boolean").Select(el => el.Value.Trim() == "1" || bool.TryParse(el.Value, out var b) && b).ToArray();
             if (boolean.Length > 0)
             {
                 SleepSeconds(sleepAfterSec); // Intentional delay. Set point possibly generated too fast otherwise.
@@ -661,8 +661,8 @@ namespace OBDEREN.Testbench
             var readlines = File.ReadAllLines(OvenServerTempsGetFile);
             if (readlines.Length > 0)
             {
-                // Only the last line of the file is used. It is parsed with the current culture.
-                var last = Double.Parse(readlines.Last());
+                // Only the last line of the file is used. Its decimal separator is a dot.
+                var last = Double.Parse(readlines.Last(), System.Globalization.CultureInfo.InvariantCulture);
                 PublishMessage(MsgType.Debug, "OvenGetTemperature: " + last.ToString() + " dC");
                 return last;
             }
@@ -682,7 +682,7 @@ namespace OBDEREN.Testbench
             // of 0 from a failure.
             if (!OvenCheckUri()) { PublishMessage(MsgType.Error, "OvenGetTemperature failed"); return double.NaN; }
             XDocument result = XmlRpc.ExecMethod(OvenUri, "temperature", new object[] { });
-            double[] boolean = result.Descendants("double").Select(el => Double.Parse(el.Value)).ToArray();
+            double[] boolean = result.Descendants("double").Select(el => Double.Parse(el.Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
             if (boolean.Length > 0)
             {
                 PublishMessage(MsgType.Debug, "OvenGetTemperature: " + boolean[0].ToString() + " dC");

@@ -18,7 +18,8 @@ namespace OBDEREN.Testbench.Tests
             b.Write("t.cs", "Tb.MinimumRunCnt = 1; Tb.RandInitEnum(\"m\", new[] { 1 }, true); Tb.RandGet(\"m\"); " + Say + "\"at \" + Tb.OvenGetTemperature());");
             var uri = "Tb.OvenUri = \"http://127.0.0.1:" + port + "\"; Tb.OvenAllowedAbsSetErr = 0.5;";
             var calls = Say + "\"active \" + Tb.OvenSetActive(true)); " + Say + "\"set \" + Tb.OvenSetTemperature(30, true, 1)); " + Say + "\"temp \" + Tb.OvenGetTemperature());";
-            var (code, output) = b.Tb("Exec=" + uri + calls, "Temperatures=25;30", "RunFilePeriodic=t.cs");
+            var (code, output) = b.Run(new[] { "TestbenchType=TbMunduinoOBDEREN2947_8_9", "TimeStamp=false", "Exec=" + uri + calls, "Temperatures=25;30.0", "RunFilePeriodic=t.cs" },
+                new Dictionary<string, string> { ["LANG"] = "de_DE.UTF-8" });
             Assert.Equal(0, code);
             Assert.Contains("Information: active True", output);
             Assert.Contains("Information: set True", output);

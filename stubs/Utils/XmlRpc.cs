@@ -14,8 +14,8 @@ namespace OBDEREN.Common.Utils
         static readonly HttpClient Client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
 
         /// <summary>
-        /// Calls method at uri and returns the methodResponse, its booleans written true/false. On
-        /// a transport failure the document holds only the error, no value.
+        /// Calls method at uri and returns the methodResponse. On a transport failure the document
+        /// holds only the error, no value.
         /// </summary>
         public static XDocument ExecMethod(string uri, string method, object[] args)
         {
@@ -27,10 +27,7 @@ namespace OBDEREN.Common.Utils
                 var content = new StringContent(call.ToString(), Encoding.UTF8, "text/xml");
                 var response = Client.PostAsync(uri, content).GetAwaiter().GetResult();
                 response.EnsureSuccessStatusCode();
-                var reply = XDocument.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
-                foreach (var b in reply.Descendants("boolean"))
-                    b.Value = b.Value.Trim() == "1" ? "true" : "false";
-                return reply;
+                return XDocument.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
             }
             catch (Exception ex)
             {
