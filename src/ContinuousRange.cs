@@ -71,7 +71,8 @@ namespace OBDEREN.Testbench
 				if (!a.IsInsideOf(DB))
 				{
 					// A part straddling the whole band satisfies neither > nor <, so it falls to
-					// the else branch and only its upper end is clipped.
+					// the else branch and is split into the parts below and above the band.
+					ContinuousRange above = null;
 					if (a > DB)
 					{
 						if (a.LowerLimit < DB.UpperLimit)
@@ -79,11 +80,15 @@ namespace OBDEREN.Testbench
 					}
 					else
 					{
+						if (a.UpperLimit > DB.UpperLimit)
+							above = new ContinuousRange { LowerLimit = DB.UpperLimit, UpperLimit = a.UpperLimit };
 						if (a.UpperLimit > DB.LowerLimit)
 							a.UpperLimit = DB.LowerLimit;
 					}
 
 					l.Add(a);
+					if (above != null)
+						l.Add(above);
 				}
 			}
 

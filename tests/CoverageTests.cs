@@ -52,14 +52,14 @@ namespace OBDEREN.Testbench.Tests
         }
 
         [Fact]
-        public void RangeWithoutDeadBandKeepsItsPartsAndAStoppedRunStillReports()
+        public void RangePartsAtAndAcrossTheDeadBandAreKeptAndAStoppedRunStillReports()
         {
             using var b = new Bench();
             b.Write("stop.cs", "Tb.RandInitContinuousRange(\"z\", true, 0, 2, 0, 4); Tb.RandGet(\"z\");\n"
-                + "Tb.PublishMessage(MsgType.Information, \"parts \" + string.Join(\";\", ContinuousRange.InitRange(0, 2, 0, 4).Select(r => $\"{r.LowerLimit}-{r.UpperLimit}\")));\n"
+                + "Tb.PublishMessage(MsgType.Information, \"parts \" + string.Join(\";\", ContinuousRange.InitRange(0, 2, 0, 4).Concat(ContinuousRange.InitRange(-2, 2, 0.5, 1)).Select(r => $\"{r.LowerLimit}-{r.UpperLimit}\")));\n"
                 + "if (Tb.TbRunCount() == 1) Tb.Stop();\n");
             var (_, output) = b.Tb("RunFilePeriodic=stop.cs", "LogPath=.");
-            Assert.Contains("Information: parts 0-0.5;0.5-1;1-1.5;1.5-2", output);
+            Assert.Contains("Information: parts 0-0.5;0.5-1;1-1.5;1.5-2;-2--0.5;0.5-2\n", output);
             Assert.Contains("EMError: Full coverage of randomization wasn't meet!", output);
             var report = File.ReadAllText(Assert.Single(b.Files("*.stop.cs.log.EMErrorTrue.csv")));
             Assert.Contains("Run results,pass,pass,Overall:PASS", report);
