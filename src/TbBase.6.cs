@@ -155,10 +155,14 @@ namespace OBDEREN.Testbench
                 regName = regName.Substring(0, lastIndex);
                 var sMsbIndex = split[countSplit - 2];
                 var sLsbIndex = split[countSplit - 1];
-                // byte.Parse throws if an index part is not a number or is above 255. Such a name
-                // aborts the whole check instead of being reported.
-                var msbIndex = byte.Parse(sMsbIndex);
-                var lsbIndex = byte.Parse(sLsbIndex);
+                // An index part that is not a number or is above 255 is a violation too.
+                byte msbIndex, lsbIndex;
+                if (!byte.TryParse(sMsbIndex, out msbIndex) || !byte.TryParse(sLsbIndex, out lsbIndex))
+                {
+                    PublishMessage(MsgType.Error, "Naming convention violation: " + s);
+                    regParse = false;
+                    continue;
+                }
                 AtomInfo<T> info;
                 // Parts of one register are collected in enum declaration order. The comparison
                 // further down relies on that order.
