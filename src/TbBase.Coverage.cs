@@ -37,15 +37,15 @@ namespace OBDEREN.Testbench {
             else {
                 // Values for unregistered names go to a separate list named "<name>", so a later
                 // RandInit on the plain name does not pick them up.
-                string ReportOnlyName = "<" + name + ">";
-                if (!RandIsDefined(ReportOnlyName)) {
-                    PublishMessage(MsgType.Warning, "RandReportAdd: Randlist {0} doesn't exists. Will add report only list named {1}", name, ReportOnlyName);
+                string reportOnlyName = "<" + name + ">";
+                if (!RandIsDefined(reportOnlyName)) {
+                    PublishMessage(MsgType.Warning, "RandReportAdd: Randlist {0} doesn't exists. Will add report only list named {1}", name, reportOnlyName);
                     // The report-only list has no allowed values and rf false; it only collects
                     // reported hits.
-                    _randInit(ReportOnlyName, null, rf:false, afterOthersFulfilled:false);
+                    _randInit(reportOnlyName, null, rf:false, afterOthersFulfilled:false);
                 }
 
-                rli = RandGetList(ReportOnlyName);
+                rli = RandGetList(reportOnlyName);
             }
 
             // Run is the count of results recorded so far, so a hit reported during the first run

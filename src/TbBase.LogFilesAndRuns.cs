@@ -79,7 +79,7 @@ namespace OBDEREN.Testbench
             if(!WriteReportSummaryToCsv)
                 return;
 
-            StreamWriter devFile = null;
+            StreamWriter summaryWriter = null;
             // Run time is measured up to closing, from LogFileStart set in InvokeLogFile.
             LastTotalRunTime = (DateTime.Now - LogFileStart);
             var reportSummary = Path.Combine(_logFileBackupPath, SendMailDisplayName) + ".csv";
@@ -110,21 +110,21 @@ namespace OBDEREN.Testbench
                 // columns later leaves the old header in place.
                 if (!File.Exists(reportSummary))
                 {
-                    devFile = File.CreateText(reportSummary);
-                    devFile.WriteLine("filename,result,started at,run time,backup log file,report file{0}", sReportSummaryHeaderAdd);
+                    summaryWriter = File.CreateText(reportSummary);
+                    summaryWriter.WriteLine("filename,result,started at,run time,backup log file,report file{0}", sReportSummaryHeaderAdd);
                 }
                 else
                 {
-                    devFile = File.AppendText(reportSummary);
+                    summaryWriter = File.AppendText(reportSummary);
                 }
                 
-                devFile.WriteLine(reportSummaryLine);
-                devFile.Close();
+                summaryWriter.WriteLine(reportSummaryLine);
+                summaryWriter.Close();
             }
             catch (Exception exp)
             {
                 this.PublishMessage(MsgType.Error, "Failed to write summary {0}", exp.CombineAllExceptions());
-                devFile = null;
+                summaryWriter = null;
                 // If the backup folder cannot be written, the same line is tried once in the
                 // script search path under the same file name.
                 try
@@ -133,21 +133,21 @@ namespace OBDEREN.Testbench
 
                     if (!File.Exists(reportSummary))
                     {
-                        devFile = File.CreateText(reportSummary);
-                        devFile.WriteLine("filename,result,started at,run time,backup log file,report file{0}", sReportSummaryHeaderAdd);
+                        summaryWriter = File.CreateText(reportSummary);
+                        summaryWriter.WriteLine("filename,result,started at,run time,backup log file,report file{0}", sReportSummaryHeaderAdd);
                     }
                     else
                     {
-                        devFile = File.AppendText(reportSummary);
+                        summaryWriter = File.AppendText(reportSummary);
                     }
 
-                    devFile.WriteLine(reportSummaryLine);
-                    devFile.Close();
+                    summaryWriter.WriteLine(reportSummaryLine);
+                    summaryWriter.Close();
                 }
                 catch (Exception exp2)
                 {
                     this.PublishMessage(MsgType.Error, "Failed to write summary {0}", exp2.CombineAllExceptions());
-                    devFile = null;
+                    summaryWriter = null;
                 }
             }
         }
@@ -208,12 +208,12 @@ namespace OBDEREN.Testbench
             for (var count = 0; !BackgrWorker.IsCancellationPending; count++)
             {
                 CurrentLogFile = logFile;
-                var tmpLogFile2 = LogFilePrefix + (addDate ? timestamp : "") + file;
+                var expectedPrefix = LogFilePrefix + (addDate ? timestamp : "") + file;
                 CurrentLogPrefixInclDate = Path.GetFileNameWithoutExtension(logFile);
                 // The retry loop only ever changes the directory-and-extension-free part by
                 // appending "_<count>", so the name must start with the one built from prefix,
                 // timestamp (if added) and file.
-                if (!CurrentLogPrefixInclDate.StartsWith(tmpLogFile2, StringComparison.Ordinal))
+                if (!CurrentLogPrefixInclDate.StartsWith(expectedPrefix, StringComparison.Ordinal))
                     throw new Exception("InvokeLogFile: internal error" );
 
                 try

@@ -130,7 +130,7 @@ namespace OBDEREN.Testbench
                 randValues.Select(l => l.Value.StartTime).Min() : now;
             LastTotalRunTime = now - testStart;
             var testCnt = _randListTbResults.Count;
-            object[,][] _hitList = new object[cntListsInCoverage, testCnt][];
+            object[,][] hitList = new object[cntListsInCoverage, testCnt][];
             string[] randListNames = randValues.Select(randInfo => randInfo.Key).ToArray();
             // Each run gets as many CSV columns as the largest number of hits any list had in that
             // run; shorter lists are padded with empty cells.
@@ -141,7 +141,7 @@ namespace OBDEREN.Testbench
                 {
                     var lst = randValues[i];
                     var hitinfo = lst.Value.HitList.Where(hit => hit.Run == run).Select(hit => hit.Value).ToArray();
-                    _hitList[i, run] = hitinfo;
+                    hitList[i, run] = hitinfo;
                     maxHitListValueCnt[run] = Math.Max(maxHitListValueCnt[run], hitinfo.Count());
                 }
             }
@@ -173,7 +173,7 @@ namespace OBDEREN.Testbench
                 resultsLine += sep;
                 for (int i = 0; i < cntListsInCoverage; i++)
                 {
-                    var rndValue = _hitList[i, run];
+                    var rndValue = hitList[i, run];
                     for (int j = 0; j < cntHitValues; j++)
                     {
                         if (j < rndValue.Length)
@@ -245,10 +245,10 @@ namespace OBDEREN.Testbench
             {
                 report.AppendLine("Random list names surrounded by <>, like <NAME>, are reported values only and not randomized variables!");
             }
-            var noHitListsWiithNoCoverage = RandLists.Where(
+            var noHitListsRequiringCoverage = RandLists.Where(
                 lst => (!lst.Value.IgnoreCoverage) && lst.Value.HitList.Count == 0);
             bool msgAdded = false;
-            foreach (var lst in noHitListsWiithNoCoverage)
+            foreach (var lst in noHitListsRequiringCoverage)
             {
                 if (!msgAdded)
                 {
@@ -257,9 +257,9 @@ namespace OBDEREN.Testbench
                 msgAdded = true;
                 report.AppendLine(lst.Key);
             }
-            var noRandFullfillLists = RandLists.Where(lst => !lst.Value.RandFulFilled && lst.Value.HitList.Count != 0);
+            var notFulfilledLists = RandLists.Where(lst => !lst.Value.RandFulFilled && lst.Value.HitList.Count != 0);
             msgAdded = false;
-            foreach (var lst in noRandFullfillLists)
+            foreach (var lst in notFulfilledLists)
             {
                 if (!msgAdded)
                 {

@@ -394,13 +394,13 @@ namespace OBDEREN.Testbench
 
             var svn = SvnCommand;
             var update = GetSvnUpdateTheirsArg(BackgrWorker.ScriptSearchPath);
-            var resolve = GetSvnCommitArg((file));
+            var commit = GetSvnCommitArg((file));
             bool result1 = RunPrcWait(svn, update);
             // A busy client writes its temperature with one decimal place. A free client writes an
             // empty string.
             File.WriteAllText(file, busy ? temp.ToString("F1") : "");
 
-            bool result2 = RunPrcWait(svn, resolve);
+            bool result2 = RunPrcWait(svn, commit);
             if (result1 && result2)
             {
                 PublishMessage(MsgType.Debug, "OvenClientBusy: SVN commands successful");
@@ -682,11 +682,11 @@ namespace OBDEREN.Testbench
             // of 0 from a failure.
             if (!OvenCheckUri()) { PublishMessage(MsgType.Error, "OvenGetTemperature failed"); return double.NaN; }
             XDocument result = XmlRpc.ExecMethod(OvenUri, "temperature", new object[] { });
-            double[] boolean = result.Descendants("double").Select(el => Double.Parse(el.Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            if (boolean.Length > 0)
+            double[] temperatures = result.Descendants("double").Select(el => Double.Parse(el.Value, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            if (temperatures.Length > 0)
             {
-                PublishMessage(MsgType.Debug, "OvenGetTemperature: " + boolean[0].ToString() + " dC");
-                return boolean[0];
+                PublishMessage(MsgType.Debug, "OvenGetTemperature: " + temperatures[0].ToString() + " dC");
+                return temperatures[0];
             }
             PublishMessage(MsgType.Error, "couldn't parse result: " + result);
             return 0;
