@@ -8,8 +8,7 @@ namespace OBDEREN.Testbench
     {
 		public static bool IsInsideOf(this ContinuousRange cr, ContinuousRange of)
 		{
-			bool areInside = of.LowerLimit <= cr.LowerLimit;
-			return of.UpperLimit >= cr.UpperLimit && areInside;
+			return of.LowerLimit <= cr.LowerLimit && of.UpperLimit >= cr.UpperLimit;
 		}
 	}
     public class ContinuousRange : IRandRange

@@ -21,7 +21,7 @@ namespace OBDEREN.Testbench {
             }
 
             var outp = RandLists[name].LastHit;
-            if(outp == null && warnOnNull==true) {
+            if(outp == null && warnOnNull) {
                 PublishMessage( MsgType.Warning, $"RandGet({name}): LastHit is null, did you forget to call RandGet...?");
             }
 

@@ -560,9 +560,8 @@ namespace OBDEREN.Testbench
                 if (String.IsNullOrWhiteSpace(envVar))
                     continue;
 
-                var tmpparametername = parametername;
                 var newpar = new ParameterInfo {Name = parametername, Value = envVar};
-                if (pars.Where(x => x.Name == tmpparametername).IsEmpty())
+                if (pars.Where(x => x.Name == parametername).IsEmpty())
                 {
                     pars.Add(newpar);
                 }

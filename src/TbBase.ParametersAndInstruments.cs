@@ -684,20 +684,19 @@ namespace OBDEREN.Testbench
                 }
                 protected set
                 {
-                    var _backgrWorker = value;
-                    if (_backgrWorker != null)
+                    if (value != null)
                     {
                         // Hooked before the worker is published, so execution objects are
                         // refreshed whenever a new observer is created.
-                        _backgrWorker.Mp.ObserverCreatedEvent += Mp_ObserverCreatedEvent;
+                        value.Mp.ObserverCreatedEvent += Mp_ObserverCreatedEvent;
 
-                        var obs = _backgrWorker.Observable;
+                        var obs = value.Observable;
                         if (obs == null)
                             throw new Exception("Could not create Observable!!!");
-                        var obser = _backgrWorker.Observer;
+                        var obser = value.Observer;
                         SetObserv(obs, obser);
                     }
-                    MessagePublisher.BckWorker = _backgrWorker;
+                    MessagePublisher.BckWorker = value;
                     UpdateExecObjects();
                 }
 

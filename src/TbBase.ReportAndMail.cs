@@ -252,7 +252,7 @@ namespace OBDEREN.Testbench
             {
                 if (!msgAdded)
                 {
-                    report.AppendLine(String.Format("Full coverage was requested by the following parameters without any hit:"));
+                    report.AppendLine("Full coverage was requested by the following parameters without any hit:");
                 }
                 msgAdded = true;
                 report.AppendLine(lst.Key);
@@ -263,7 +263,7 @@ namespace OBDEREN.Testbench
             {
                 if (!msgAdded)
                 {
-                    report.AppendLine(String.Format("Full coverage was not met due to following parameters:"));
+                    report.AppendLine("Full coverage was not met due to following parameters:");
                 }
                 msgAdded = true;
                 report.AppendLine(String.Format("{0}({1} hits):{2}", lst.Key, lst.Value.HitList.Count,
@@ -304,9 +304,9 @@ namespace OBDEREN.Testbench
 
         public void AnalyseShowLastReport()
         {
-            PublishMessage(AnalyseLastReportSeverity, (AnalyseLastReportHeader));
+            PublishMessage(AnalyseLastReportSeverity, AnalyseLastReportHeader);
             PublishMessage(AnalyseLastReportSeverity.IsFailureOrError() ? MsgType.Info : MsgType.Succeeded,
-                (AnalyseLastReportFooter));
+                AnalyseLastReportFooter);
         }
 
         public void AnalyseLastReportToCsv()
@@ -464,8 +464,8 @@ namespace OBDEREN.Testbench
             if (!enabled)
                 return;
             IObservable<BaseObsVal> errs = stopAlsoOnFailure ?
-                System.Reactive.Linq.Observable.Where(System.Reactive.Linq.Observable.Cast<BaseObsVal>(Observable), obsval => obsval.IsErrorOrFailure())
-                : System.Reactive.Linq.Observable.Where(System.Reactive.Linq.Observable.Cast<BaseObsVal>(Observable), obsval => obsval.IsError());
+                Observable.Cast<BaseObsVal>().Where(obsval => obsval.IsErrorOrFailure())
+                : Observable.Cast<BaseObsVal>().Where(obsval => obsval.IsError());
             ErrSubscription = errs.Subscribe(x =>
             {
                 // The subscription is taken and cleared first so the error action and the mail
@@ -518,8 +518,7 @@ namespace OBDEREN.Testbench
             }
             // In both modes the stream is watched; when disabled, errors and failures are only
             // reported as ignored.
-            IObservable<BaseObsVal> errs = System.Reactive.Linq.Observable.Where(
-                System.Reactive.Linq.Observable.Cast<BaseObsVal>(Observable), obsval => obsval.IsErrorOrFailure());
+            IObservable<BaseObsVal> errs = Observable.Cast<BaseObsVal>().Where(obsval => obsval.IsErrorOrFailure());
 
             if (enabled)
             {

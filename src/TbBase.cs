@@ -394,7 +394,7 @@ namespace OBDEREN.Testbench
 
             var svn = SvnCommand;
             var update = GetSvnUpdateTheirsArg(BackgrWorker.ScriptSearchPath);
-            var commit = GetSvnCommitArg((file));
+            var commit = GetSvnCommitArg(file);
             bool result1 = RunPrcWait(svn, update);
             // A busy client writes its temperature with one decimal place. A free client writes an
             // empty string.
@@ -641,9 +641,7 @@ namespace OBDEREN.Testbench
             }
             if (!OvenCheckUri()) { return false; }
 
-            double tempThreadSafe = temp;
-
-            XDocument result = XmlRpc.ExecMethod(OvenUri, "setTemperature", new object[] { tempThreadSafe, wait});
+            XDocument result = XmlRpc.ExecMethod(OvenUri, "setTemperature", new object[] { temp, wait});
             bool[] boolean = result.Descendants("boolean").Select(el => el.Value.Trim() == "1" || bool.TryParse(el.Value, out var b) && b).ToArray();
             if (boolean.Length > 0)
             {
