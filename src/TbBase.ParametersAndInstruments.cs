@@ -315,7 +315,7 @@ namespace OBDEREN.Testbench
 
         
             /// <summary>
-            /// Tb.TbBase._instruments accessor
+            /// TbBase._instruments accessor
             /// </summary>
             public Dictionary<string, IInstruments> Instruments
             {
@@ -326,7 +326,7 @@ namespace OBDEREN.Testbench
 
             /// <summary>
             /// Adds an instrument driver for GPIB and saves the reference under 
-            /// Tb.TbBase.Instruments with the specified name. 
+            /// TbBase.Instruments with the specified name. 
             /// </summary>
             /// <param name="name">instrument variable name</param>
             /// <param name="gpibAddr">instrument GPIB address</param>
@@ -376,7 +376,7 @@ namespace OBDEREN.Testbench
 
             /// <summary>
             /// Adds an instrument driver for VISA address and saves the reference under 
-            /// Tb.TbBase.Instruments with the specified name. 
+            /// TbBase.Instruments with the specified name. 
             /// </summary>
             /// <param name="sessionType">access mode see: InstrumentSessionTypes()</param>
             /// <param name="name">instrument variable name</param>
@@ -526,7 +526,7 @@ namespace OBDEREN.Testbench
             }
 
             /// <summary>
-            /// Add instrument name reference to Tb.TbBase.Instruments  
+            /// Add instrument name reference to TbBase.Instruments  
             /// and registers it as execution object under {name}  
             /// </summary>
             /// <param name="name">instrument variable name</param>
@@ -598,7 +598,7 @@ namespace OBDEREN.Testbench
             }
 
             /// <summary>
-            /// Property for access Tb.TbBase.MathInstruments
+            /// Property for access TbBase.MathInstruments
             /// </summary>
             public Dictionary<string, MathConfig> MathInstruments
             {

@@ -364,8 +364,7 @@ namespace OBDEREN.Testbench
 
         public bool RandIsDefinedHasHit(string name)
         {
-            // Passes false, presumably to query the last hit without the messaging that the public
-            // overload enables.
+            // Passes false, so a list without a hit gives no warning.
             return RandIsDefined(name) && RandGetLastHit(name, false) != null;
         }
 

@@ -110,7 +110,7 @@ namespace OBDEREN.Testbench
         #region static methods
 
         /// <summary>
-        /// Tries to parse args into TbBase_OBDEREN2947
+        /// Tries to parse args into a TbBase
         /// </summary>
         /// <param name="args"></param>
         /// <param name="tbNamespace">e.g. OBDEREN.Testbench</param>

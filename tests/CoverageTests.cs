@@ -3,7 +3,7 @@ using Xunit;
 
 namespace OBDEREN.Testbench.Tests
 {
-    /// <summary> Job 6: periodic runs repeat until the coverage is met, then report. </summary>
+    /// <summary> Periodic runs repeat until the coverage is met, then report. </summary>
     public class CoverageTests
     {
         [Fact]

@@ -2,7 +2,7 @@ using Xunit;
 
 namespace OBDEREN.Testbench.Tests
 {
-    /// <summary> Jobs 13 (instruments), 14 (math instruments) and 15 (board connection). </summary>
+    /// <summary> Instruments, math instruments and the board connection. </summary>
     public class DeviceTests
     {
         const string Say = "Tb.PublishMessage(MsgType.Information, ";

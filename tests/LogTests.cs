@@ -5,7 +5,7 @@ using Xunit;
 
 namespace OBDEREN.Testbench.Tests
 {
-    /// <summary> Jobs 4 (console and log files) and 5 (backups and summaries). </summary>
+    /// <summary> Console and log files; backups and summaries. </summary>
     public class LogTests
     {
         const string Messages = "Tb.PublishMessage(MsgType.Information, \"info {x}\"); Tb.PublishMessage(MsgType.Warning, \"warn\"); Tb.PublishMessage(MsgType.Debug, \"dbg\");";

@@ -5,7 +5,7 @@ using Xunit;
 
 namespace OBDEREN.Testbench.Tests
 {
-    /// <summary> Job 9: mail reports, delivered to the SMTP stand-in over STARTTLS. </summary>
+    /// <summary> Mail reports, delivered to the SMTP stand-in over STARTTLS. </summary>
     public class MailTests
     {
         static (Bench, Dictionary<string, string>, int) MailBench()

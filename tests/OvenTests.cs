@@ -4,7 +4,7 @@ using Xunit;
 
 namespace OBDEREN.Testbench.Tests
 {
-    /// <summary> Jobs 10 (oven over XML-RPC), 11 (oven over file IO) and 12 (oven clients over svn). </summary>
+    /// <summary> The oven over XML-RPC and over file IO; oven clients over svn. </summary>
     public class OvenTests
     {
         const string Say = "Tb.PublishMessage(MsgType.Information, ";

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace OBDEREN.Testbench.Tests
 {
-    /// <summary> Jobs 3 (run scripts), 7 (variables, lists, functions, defines) and 8 (stop on error). </summary>
+    /// <summary> Running scripts; variables, lists, functions and defines; stop on error. </summary>
     public class ScriptTests
     {
         const string Say = "Tb.PublishMessage(MsgType.Information, ";

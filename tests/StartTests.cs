@@ -3,7 +3,7 @@ using Xunit;
 
 namespace OBDEREN.Testbench.Tests
 {
-    /// <summary> Jobs 1 (start), 2 (parameters), 16 (register naming check) and 17 (shut down). </summary>
+    /// <summary> Start, parameters, the register naming check and shut down. </summary>
     public class StartTests
     {
         [Fact]
