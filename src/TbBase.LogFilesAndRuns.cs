@@ -681,7 +681,7 @@ namespace OBDEREN.Testbench
 
         public bool ParseParametersFile(string path)
         {
-            path = OBDEREN.Common.Utils.StringExtension.SearchForFile(path, BackgrWorker.ScriptSearchPathEnum);
+            path = path.SearchForFile(BackgrWorker.ScriptSearchPathEnum);
 
             var str   = File.ReadAllText( path );
 

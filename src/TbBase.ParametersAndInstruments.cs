@@ -828,7 +828,7 @@ namespace OBDEREN.Testbench
 
             public void Fcns()
             {
-                string r = StringExtension.DicToString(_fcnDict);
+                string r = _fcnDict.DicToString();
                 PublishMessage(MsgType.Information, "Defined functions: "+Environment.NewLine + r);                
             }
 
